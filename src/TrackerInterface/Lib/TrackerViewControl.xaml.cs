@@ -9,7 +9,6 @@ using System.Windows.Input;
 
 namespace tor2.Lib
 {
-    public delegate void NeedReloadTrackersDelegate ( );
     /// <summary>
     /// Логика взаимодействия для TrackerVewControl.xaml
     /// </summary>

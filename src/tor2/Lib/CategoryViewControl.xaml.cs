@@ -124,7 +124,7 @@ namespace tor2.Lib
                 {
                     if (inform == null)
                     {
-                        inform = new Lib.WindowBrowser();
+                        inform = new WindowBrowser();
                         inform.Closing += (_, x) => { inform = null; };
                     }
                     inform.Navigate(((sender as FrameworkElement).Tag as TorrentEntry).detals, Category.useProxy, Category.Cookies, ((sender as FrameworkElement).Tag as TorrentEntry).name);
@@ -140,7 +140,7 @@ namespace tor2.Lib
             }
         }
 
-        public static Lib.WindowBrowser inform;
+        public static WindowBrowser inform;
         private DateTime oldChanged = DateTime.Now;
         private int oldWidth = 0;
 
@@ -469,15 +469,15 @@ namespace tor2.Lib
             f.textBox_baseHTML.Text = Category.HTML;
             f.ShowDialog();
             if (f.needSave == false) return;
-            if (Lib.TrackerSettingsEntry.table == null) Lib.TrackerSettingsEntry.LoadTable();
-            foreach (var item in Lib.TrackerSettingsEntry.table.Select("Name ='" + (Category.TrackerName ?? "").Replace("'", "''") + "'"))
+            if (TrackerSettingsEntry.table == null) TrackerSettingsEntry.LoadTable();
+            foreach (var item in TrackerSettingsEntry.table.Select("Name ='" + (Category.TrackerName ?? "").Replace("'", "''") + "'"))
             {
-                Lib.TrackerSettingsEntry te = new Lib.TrackerSettingsEntry(item);
+                TrackerSettingsEntry te = new TrackerSettingsEntry(item);
                 te.torrentsParse_parseStart = f.textBox_PatternStart.Text;
                 te.torrentsParse_parseEnd = f.textBox_PatternEnd.Text;
                 te.torrentsParse_parseRegex = RichTextBoxExt.GetText(f.textBox_Pattern);
             }
-            Lib.TrackerSettingsEntry.SaveTable();
+            TrackerSettingsEntry.SaveTable();
             if (NeedReloadCategoriesEvent != null)
                 NeedReloadCategoriesEvent();
         }

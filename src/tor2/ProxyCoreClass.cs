@@ -100,6 +100,7 @@ namespace tor2
                     changeW.b_Save.Visibility = System.Windows.Visibility.Hidden;
                     changeW.textBox_baseHTML.Text = baseHTML;
                     changeW.textBox_Pattern.SetText(proxyPattern.Replace("\r", "").Replace("\n", ""));
+                    changeW.Show();
                 }
         }             
         public static void Refresh_spys()//загрузить список прокси которые не особо нуждаются в обходе защиты от роботов

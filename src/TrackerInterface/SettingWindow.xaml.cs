@@ -361,6 +361,7 @@ namespace tor2
         {
             var t = new TrackerViewClass(Name);
             t.SearchTemplate = SearchTemplate;
+            t.LogoffUrl = LogoffUrl;
             t.setLogon = new TrackerViewClass.LogonSettings()
             {
                 Url = LogonSettings_Url,

@@ -122,7 +122,10 @@ namespace tor2.Lib
         {
             CategoryEntry c = (Resources["CategoryMenu"] as ContextMenu).Tag as CategoryEntry;
             if (c == null) return;
-            Process.Start(c.Url);
+            Uri _uri;
+            if (Uri.TryCreate(c.Url, UriKind.Absolute, out _uri)
+                && (_uri.Scheme == Uri.UriSchemeHttp || _uri.Scheme == Uri.UriSchemeHttps))
+                Process.Start(_uri.AbsoluteUri);
         }
 
         private void Cat_Delete_Click(object sender, RoutedEventArgs e)

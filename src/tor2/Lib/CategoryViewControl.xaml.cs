@@ -38,6 +38,8 @@ namespace tor2.Lib
 
         protected virtual void OnDateChanged(DependencyPropertyChangedEventArgs e)
         {
+            if (e.OldValue is CategoryEntry)
+                (e.OldValue as CategoryEntry).PropertyChanged -= _handler;
             Draw();
         }
 
@@ -83,6 +85,7 @@ namespace tor2.Lib
         {
             TrackerViewClass.mainDispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, new Action(() =>
             {
+                if (Category == null) return;
                 CategorySettingsEntry.SaveTable();
                 refreshItems();
                 ui_count.Content = '[' + ui_torrents.Items.Count.ToString() + '/' + Category.torrents.Count.ToString() + ']';
@@ -267,6 +270,7 @@ namespace tor2.Lib
             if ((DateTime.Now - oldChanged).TotalSeconds > 1)
             {
                 oldWidth = (int)ui_torrents.ActualWidth;
+                oldChanged = DateTime.Now;
                 this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input, new Action(() =>
                 {
                     refreshItems();
@@ -425,7 +429,10 @@ namespace tor2.Lib
 
         private void Cat_browser_Click(object sender, RoutedEventArgs e)
         {
-            Process.Start(Category.Url);
+            Uri _uri;
+            if (Uri.TryCreate(Category.Url, UriKind.Absolute, out _uri)
+                && (_uri.Scheme == Uri.UriSchemeHttp || _uri.Scheme == Uri.UriSchemeHttps))
+                Process.Start(_uri.AbsoluteUri);
         }
 
         private void Cat_Refresh_Click(object sender, RoutedEventArgs e)
@@ -452,8 +459,11 @@ namespace tor2.Lib
 
         private void OpenInBrowser_Click(object sender, RoutedEventArgs e)
         {
-            if (sender != null && sender is FrameworkElement)
-                Process.Start(((sender as FrameworkElement).Tag as TorrentEntry).detals);
+            Uri _uri;
+            if (sender != null && sender is FrameworkElement
+                && Uri.TryCreate(((sender as FrameworkElement).Tag as TorrentEntry).detals, UriKind.Absolute, out _uri)
+                && (_uri.Scheme == Uri.UriSchemeHttp || _uri.Scheme == Uri.UriSchemeHttps))
+                Process.Start(_uri.AbsoluteUri);
         }
 
         private void Cat_ChangePattern_Click(object sender, RoutedEventArgs e)

@@ -51,6 +51,8 @@ namespace tor2
                 try { File.Delete(file); }
                 catch (Exception) { }
             }
+            if (!Directory.Exists(Environment.CurrentDirectory + @"\Capcha"))
+                Directory.CreateDirectory(Environment.CurrentDirectory + @"\Capcha");
             foreach (string file in Directory.GetFiles(Environment.CurrentDirectory + @"\Capcha", "*.jpg"))
             {
                 try { File.Delete(file); }
@@ -162,7 +164,10 @@ namespace tor2
             ui_showCategories.Items.Clear();
             foreach (List<CategoryEntry> a in trackers.Select(t => t.categories.FindAll(_c => _c.Show)))
                 foreach (CategoryEntry category in a)
+                {
+                    cat.Add(category);
                     ui_showCategories.Items.Add(category);
+                }
 
             CategoryEntry.CatetoryHideEvent += c =>
             {

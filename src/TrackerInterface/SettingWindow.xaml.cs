@@ -29,7 +29,7 @@ namespace tor2
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            foreach (DataRow _r in TrackerSettingsEntry.table.Rows)
+            foreach (DataRow _r in TrackerSettingsEntry.table.Select())
             {
                 if (!_data.Any(t => t.Row == _r))
                 {
@@ -49,7 +49,7 @@ namespace tor2
 
         private void button1_Click(object sender, RoutedEventArgs e)
         {
-            foreach (DataRow _r in TrackerSettingsEntry.table.Rows)
+            foreach (DataRow _r in TrackerSettingsEntry.table.Select())
             {
                 if (!_data.Any(t => t.Row == _r))
                 {
@@ -103,8 +103,8 @@ namespace tor2
                 _e = item as TrackerSettingsEntry;
                 if (_e != null)
                     _r = (item as TrackerSettingsEntry).Row;
-                if (_r != null)
-                    rowIndex = TrackerSettingsEntry.table.Rows.IndexOf(_r);
+                if (_r != null && TrackerSettingsEntry.table.Rows.IndexOf(_r) >= 0)
+                    rowIndex = _data.IndexOf(_e);
             }
 
             public DataRow NewRow()
@@ -120,10 +120,10 @@ namespace tor2
 
             public bool MoveUp()
             {
-                if (rowIndex <= 0) return false;
+                if (rowIndex <= 0 || TrackerSettingsEntry.table.Rows.IndexOf(_data[rowIndex - 1].Row) < 0) return false;
 
                 var newrow = NewRow();
-                TrackerSettingsEntry.table.Rows.InsertAt(newrow, rowIndex - 1);
+                TrackerSettingsEntry.table.Rows.InsertAt(newrow, TrackerSettingsEntry.table.Rows.IndexOf(_data[rowIndex - 1].Row));
 
                 _data.Remove(_e);
                 _data.Insert(rowIndex - 1, _e);
@@ -134,10 +134,10 @@ namespace tor2
             public bool MoveDown()
             {
                 if (rowIndex < 0) return false;
-                if (TrackerSettingsEntry.table.Rows.Count <= rowIndex + 1) return false;
+                if (_data.Count <= rowIndex + 1 || TrackerSettingsEntry.table.Rows.IndexOf(_data[rowIndex + 1].Row) < 0) return false;
 
                 var newrow = NewRow();
-                TrackerSettingsEntry.table.Rows.InsertAt(newrow, rowIndex + 1);
+                TrackerSettingsEntry.table.Rows.InsertAt(newrow, TrackerSettingsEntry.table.Rows.IndexOf(_data[rowIndex + 1].Row) + 1);
 
                 _data.Remove(_e);
                 _data.Insert(rowIndex + 1, _e);
@@ -439,8 +439,8 @@ namespace tor2
                 {
                     ds.ReadXml("settings.xml", XmlReadMode.IgnoreSchema);
                 }
-                // при возникновении ошибок используем файл по умолчанию
-                catch (Exception) { }
+                // при возникновении ошибок используем пустую таблицу по умолчанию, а файл сохраняем в settings.xml.bak
+                catch (Exception) { ds.Clear(); System.IO.File.Copy("settings.xml", "settings.xml.bak", true); }
             }
 
             table = ds.Tables[0];

@@ -160,6 +160,7 @@ namespace tor2
         {
             if (e.Cancelled || e.Error != null || e.Result.Length == 0)
             {
+                temp_torrents = null;
                 TrackerViewClass.mainDispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
                 {
                     Status = "(ошибка" + GetTimeStr() + ")";
@@ -171,7 +172,7 @@ namespace tor2
             String html = System.Text.Encoding.UTF8.GetString(e.Result);
             
             if (html.Contains("windows-1251"))
-                html = System.Text.Encoding.Default.GetString(e.Result);
+                html = System.Text.Encoding.GetEncoding(1251).GetString(e.Result);
 
             String NextPage;
             ParseTorrents(html, torrentsParse, out NextPage);

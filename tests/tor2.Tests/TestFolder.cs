@@ -15,7 +15,7 @@ namespace tor2.Tests
     {
         public static void Clean()
         {
-            foreach (string file in new[] { "settings.xml", "categories.xml", "filters.xml", "filters_url.xml", "show.xml" })
+            foreach (string file in new[] { "settings.xml", "categories.xml", "filters.xml", "filters_url.xml", "show.xml", "categories.xml.bak", "settings.xml.bak" })
                 File.Delete(file);
             foreach (string file in Directory.GetFiles(".", "*.cache"))
                 File.Delete(file);

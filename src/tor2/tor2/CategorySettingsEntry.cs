@@ -202,7 +202,7 @@ namespace tor2
                 {
                     ds.ReadXml("categories.xml", XmlReadMode.IgnoreSchema);
                 }
-                catch (Exception) { }
+                catch (Exception) { File.Copy("categories.xml", "categories.xml.bak", true); }//следующее сохранение перезапишет файл: сохраняем его
             }
             table = ds.Tables[0];
         }

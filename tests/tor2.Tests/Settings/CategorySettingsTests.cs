@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -46,6 +47,19 @@ namespace tor2.Tests
             Assert.Equal("http://rutor.test/search/dune", kept.Url);
             Assert.True(kept.isUserCategory);
             Assert.True(kept.Show);
+        }
+
+        [Fact]
+        public void DamagedCategoriesXmlIsKeptWhenTheTableIsSavedAgain()
+        {
+            string damaged = "<NewDataSet><categories><TrackerName>rutor</TrackerName><Name>Фильмы";
+            File.WriteAllText("categories.xml", damaged);
+            TrackerViewClass tracker = new TrackerViewClass("rutor") { SearchTemplate = "http://rutor.test/search/::match" };
+
+            tracker.CreateUserCategory("dune");
+
+            Assert.Equal(damaged, File.ReadAllText("categories.xml.bak"));
+            Assert.Equal("dune", CategorySettingsEntry.GetCategories(tracker).Single().Name);
         }
 
         [Fact]

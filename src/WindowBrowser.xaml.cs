@@ -259,6 +259,8 @@ namespace tor2
             {
                 if (e.Cancelled || e.Error != null || e.Result.Length == 0)
                 {
+                    if (waitingTimeout != null)
+                        waitingTimeout.Dispose();//страница не загрузилась: ждать её файл незачем
                     return;
                 }
 
@@ -267,35 +269,30 @@ namespace tor2
                 result = System.Text.Encoding.UTF8.GetString(e.Result);
                 if (result.Contains("windows-1251"))
                 {
-                    result = System.Text.Encoding.Default.GetString(e.Result);
+                    result = System.Text.Encoding.GetEncoding(1251).GetString(e.Result);
                     result = result.Replace("windows-1251", "UTF-8");
                 }
                 
-                result = result.Replace('\0', ' ').Replace("</script>", "\0");
+                result = System.Text.RegularExpressions.Regex.Replace(result.Replace('\0', ' '), "</script>", "\0", RegexOptions.IgnoreCase);
 
-                result = System.Text.RegularExpressions.Regex.Replace(result, "<script[^\0]+\0", "");
-                result = System.Text.RegularExpressions.Regex.Replace(result, "onclick=\"[^\"]*\"", "");
+                result = System.Text.RegularExpressions.Regex.Replace(result, "<script[^\0]+\0", "", RegexOptions.IgnoreCase);
+                result = System.Text.RegularExpressions.Regex.Replace(result, "\\son[a-z]+[ ]*=[ ]*(\"[^\"]*\"|'[^']*'|[^ >]+)", "", RegexOptions.IgnoreCase);
                 result = System.Text.RegularExpressions.Regex.Replace(result, "class=\"hidebody\"", "");
                 result = System.Text.RegularExpressions.Regex.Replace(result, "<textarea class=\"hidearea\">", "");
                 result = System.Text.RegularExpressions.Regex.Replace(result, "</textarea>", "");
                 result = System.Text.RegularExpressions.Regex.Replace(result, "class=\"clr\"", "");
 
-                startFilename = DateTime.Now.ToString("yyMMddHHmmssffff") + ".html";
+                string _startFilename = DateTime.Now.ToString("yyMMddHHmmssffff") + ".html";
 
-                string _rUrl = (sender as WebClient_fixed).ResponseUrl.Replace('\\', '/').Replace("http://", "");
-                if (_rUrl.Contains('/'))
-                {
-                    _rUrl = "http://" + _rUrl.Substring(0, _rUrl.LastIndexOf('/'));
-                }
-                else
-                {
-                    _rUrl = "http://" + _rUrl + '/';
-                }
+                Uri _rUrl = new Uri((sender as WebClient_fixed).ResponseUrl);
             
 
                 foreach (string _s in GetInternalLinks(result, link))
                 {
-                    string _link = _s.Contains("http://") ? _s : _rUrl + _s;
+                    Uri _uri;
+                    if (!Uri.TryCreate(_rUrl, _s, out _uri))
+                        continue;
+                    string _link = _uri.AbsoluteUri;
 
                     string _cur_filename = _dir + '\\'+GetFilename(_link);
 
@@ -304,9 +301,9 @@ namespace tor2
                         if (!File.Exists(_cur_filename) || new FileInfo(_cur_filename).Length == 0)
                         {
                             
-                            loadCount++;
+                            Interlocked.Increment(ref _loadCount);
                             TrackerViewClass.loadQueue.PriorityEnqueue(new QueueEntry(_link, _cur_filename,
-                                new AsyncCompletedEventHandler(this.DownloadFileCompleted), _cookies, proxy) { baseUrl = new Uri(_link) });
+                                new AsyncCompletedEventHandler(this.DownloadFileCompleted), _cookies, proxy) { baseUrl = _uri });
                         }
                         else
                         {
@@ -320,14 +317,15 @@ namespace tor2
                     }
                 }
 
-                File.WriteAllText(_dir + '\\' + startFilename, result);
+                File.WriteAllText(_dir + '\\' + _startFilename, result);
+                startFilename = _startFilename;//только теперь файл страницы есть
                 this.TryToBrowser();
             }
 
 
             private void TryToBrowser()
             {
-                if (loadCount == 0)
+                if (loadCount == 0 && startFilename != null)
                 {
                     TrackerViewClass.mainDispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => {
                         try
@@ -350,7 +348,7 @@ namespace tor2
                 }
                 else
                 {
-                    loadCount--;
+                    Interlocked.Decrement(ref _loadCount);
                     this.TryToBrowser();
                 }
             }
@@ -386,7 +384,7 @@ namespace tor2
                     if (m.Groups["tag"].Success)
                     {
                         string tag = m.Groups["tag"].Value;
-                        if (tag.Contains("http://")&& !tag.Contains(_serverName))
+                        if (tag.Contains("//") && !tag.Contains(_serverName))//ссылка с адресом сервера (http, https или //)
                         {
                             continue;
                         }

@@ -147,7 +147,7 @@ namespace tor2
                 return "";
             string html = UTF8Encoding.UTF8.GetString(result);
             if (html.Contains("windows-1251"))
-                html = System.Text.Encoding.Default.GetString(result);
+                html = System.Text.Encoding.GetEncoding(1251).GetString(result);
 
             html = ReplaceUnicode(html, Cookies, setLogon.Url, setLogon.useProxy).Replace("\r", "").Replace("\n", "").Replace("\t", " ").Replace('’', '\'');
             try
@@ -204,6 +204,7 @@ namespace tor2
                         if (c.Name == m.Groups["paramName"].Value)
                             cookie = c;
 
+                    cookieChange = cookieChange || cookie == null || cookie.Value != m.Groups["paramValue"].Value;//перезагрузка нужна только для новой или изменённой куки
                     if (cookie == null)
                     {
                         cookie = new Cookie(m.Groups["paramName"].Value, m.Groups["paramValue"].Value);
@@ -215,7 +216,6 @@ namespace tor2
                     cookie.Path = m.Groups["paramPath"].Value;
                     cookie.Domain = (new Uri(url)).Host;
                     cookie.Expires = DateTime.Now.AddSeconds(Int32.Parse(m.Groups["paramLive"].Value));
-                    cookieChange = true;
                 }
                 return cookieChange;
             }
@@ -298,6 +298,8 @@ namespace tor2
                 (
                     delegate(object sender, UploadValuesCompletedEventArgs e)
                     {
+                        if (e.Cancelled || e.Error != null)
+                            return;//запрос входа не прошёл: трекер не авторизован
                         string _capcha = GetCapchaLink(e.Result);
                         if (_capcha != "")
                             mainDispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => UploadLogonParams(_capcha, _fast)));
@@ -334,7 +336,11 @@ namespace tor2
         public void Logon()
         {
             if (setLogon.Logon)
+            {
                 Logoff(true);
+                if (setLogon.Logon)
+                    return;//выход идёт запросом на LogoffUrl, вход повторится после него
+            }
 
             bool _fast = false;
 
@@ -415,7 +421,10 @@ namespace tor2
             if (f.Count > 0)
             {
                 lock (categories)
-                    categories = f;
+                {
+                    categories.Clear();
+                    categories.AddRange(f);
+                }
                 return true;
             }
             return false;
@@ -426,8 +435,7 @@ namespace tor2
 
             if (!setLogon.Logon)
             {
-                Logon();
-                mainDispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => slowGetCategoryList(getFast)));
+                Logon();//после входа список категорий загрузится сам
                 return;
             }
 
@@ -455,7 +463,7 @@ namespace tor2
                                     return;
                                 string html = UTF8Encoding.UTF8.GetString(e.Result);
                                 if (html.Contains("windows-1251"))
-                                    html = System.Text.Encoding.Default.GetString(e.Result);
+                                    html = System.Text.Encoding.GetEncoding(1251).GetString(e.Result);
 
                                 if (categoriesParse.cache)
                                     File.WriteAllText(TrackerName + ".cache", html);
@@ -532,7 +540,7 @@ namespace tor2
         {
             StringBuilder v = new StringBuilder();
             foreach (Byte b in System.Text.Encoding.Default.GetBytes(s))
-                v.Append('%' + b.ToString("X"));
+                v.Append('%' + b.ToString("X2"));
             return v.ToString();
         }
 
@@ -662,11 +670,12 @@ namespace tor2
 
             if (SetCookiesParams(_html, cookies, url))
             {
-                WebClient_fixed web = new WebClient_fixed(cookies, useProxy);
-                var _new = web.DownloadData(url);
+                byte[] _new;
+                using (WebClient_fixed web = new WebClient_fixed(cookies, useProxy))
+                    _new = web.DownloadData(url);
                 string html2 = UTF8Encoding.UTF8.GetString(_new);
                 if (html2.Contains("windows-1251"))
-                    html2 = System.Text.Encoding.Default.GetString(_new);
+                    html2 = System.Text.Encoding.GetEncoding(1251).GetString(_new);
                 html2 = ReplaceUnicode(html2, cookies, url, useProxy);
 
 

@@ -29,7 +29,8 @@ namespace tor2
           
             _alive = null;
 
-            RequestProxy(40);
+            lock (sync)
+                RequestProxy(40);
             while (_alive == null && (ProxyThreadList.Count > 0 || ServerQueue.Count > 0))
                 Thread.Sleep(500);//ждем пока закончится тест или не закончатся потоки
 
@@ -67,7 +68,7 @@ namespace tor2
             catch (Exception) { return; }//не удалось получить список прокси серверов
 
             if (baseHTML.Contains("windows-1251"))
-                baseHTML = Encoding.Default.GetString(buffer);
+                baseHTML = Encoding.GetEncoding(1251).GetString(buffer);
 
                 List<string> tag_display_empty = new List<string>();
                 foreach (Match m in Regex.Matches(baseHTML, @".(?<tag>[A-z0-9\-]+){display:none}", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled))
@@ -118,7 +119,7 @@ namespace tor2
                 {
                     baseHTML = _w.Document.GetElementFromPoint(new System.Drawing.Point(0, 0)).OuterText;
                     if (!baseHTML.Contains("*NOA")) baseHTML = "";//не выключай переводчик
-                    _w = null;
+                    else { _w.Dispose(); _w = null; }
                 }
                 catch (Exception) { }
 
@@ -146,7 +147,10 @@ namespace tor2
 
             Refresh_hidemyass();
             while (waitTimer1 != null)//ждем, чтобы при завершении работы функции не вырубить браузер
-                Thread.Sleep(1000);
+            {
+                Application.DoEvents();//браузер и таймер работают через очередь сообщений этого потока
+                Thread.Sleep(100);
+            }
         }
 
 
@@ -220,12 +224,16 @@ namespace tor2
                     httpWebRequest.AllowAutoRedirect = false; //для обработки 302 редиректа
                     httpWebRequest.Proxy = webProxy;
                     httpWebRequest.Timeout = 10000;//10 sec
-                    WebResponse webResponse = httpWebRequest.GetResponse();//подключение к прокси
-                    byte[] buffer = new byte[256];
-                    int readed = webResponse.GetResponseStream().Read(buffer, 0, buffer.Length);
-                    if (buffer.Length != readed)
-                        throw new Exception("Из потока прочиталось " + readed + " из 256 байт ");
-                    webResponse.Close();
+                    using (WebResponse webResponse = httpWebRequest.GetResponse())//подключение к прокси
+                    {
+                        byte[] buffer = new byte[256];
+                        int readed = 0, part;
+                        while (readed < buffer.Length && (part = webResponse.GetResponseStream().Read(buffer, readed, buffer.Length - readed)) > 0)
+                            readed += part;
+                        if (buffer.Length != readed)
+                            throw new Exception("Из потока прочиталось " + readed + " из 256 байт ");
+                        webResponse.Close();
+                    }
 
                     if (OnCompleted != null)
                         OnCompleted(this, true);
@@ -284,7 +292,8 @@ namespace tor2
             ServerList.Clear();
 
 
-            RequestProxy(20);
+            lock (sync)
+                RequestProxy(20);
             while (_alive == null && (ProxyThreadList.Count > 0 || ServerQueue.Count > 0))
                 Thread.Sleep(500);//ждем пока закончится тест или не закончатся потоки
             return _alive;

@@ -54,9 +54,12 @@ namespace tor2
 
         private void RefreshTick(object state)
         {
-            if (inTimer)
-                return;
-            inTimer = true;
+            lock (clients)//тики таймера идут в разных потоках пула
+            {
+                if (inTimer)
+                    return;
+                inTimer = true;
+            }
 
             try
             {

@@ -29,9 +29,10 @@ namespace tor2
         protected override WebRequest GetWebRequest(Uri address)
         {
             HttpWebRequest wr = null;
+            WebRequest webRequest = null;
             try
             {
-                var webRequest = base.GetWebRequest(address);
+                webRequest = base.GetWebRequest(address);
                 wr = webRequest as HttpWebRequest;
                 if (wr != null)
                 {
@@ -47,8 +48,8 @@ namespace tor2
                 }
             }
             catch (Exception)
-            { }
-            return wr;
+            { throw; }
+            return webRequest;
         }
 
         protected override WebResponse GetWebResponse(WebRequest request, IAsyncResult result)
@@ -99,7 +100,7 @@ namespace tor2
                 }
                 catch (Exception ex)
                 {
-                    this.DownloadFileCompleted(this, new AsyncCompletedEventArgs(ex, true, new Object()));
+                    this.DownloadFileCompleted(this, new AsyncCompletedEventArgs(ex, false, new Object()));
                 }
             });
             _tempThread.Start();
@@ -121,7 +122,7 @@ namespace tor2
                 }
                 catch (Exception ex)
                 {
-                    this.DownloadDataCompleted(this, new DownloadDataCompletedEventArgs(new byte[0], ex, true, new Object()));
+                    this.DownloadDataCompleted(this, new DownloadDataCompletedEventArgs(new byte[0], ex, false, new Object()));
                 }
             });
             _tempThread.Start();
@@ -143,7 +144,7 @@ namespace tor2
                 }
                 catch (Exception ex)
                 {
-                    this.UploadValuesCompleted(this, new UploadValuesCompletedEventArgs(new byte[0], ex, true, new Object()));
+                    this.UploadValuesCompleted(this, new UploadValuesCompletedEventArgs(new byte[0], ex, false, new Object()));
                 }
             });
             _tempThread.Start();
@@ -164,7 +165,7 @@ namespace tor2
                 }
                 catch (Exception ex)
                 {
-                    this.DownloadStringCompleted(this, new DownloadStringCompletedEventArgs("", ex, true, new Object()));
+                    this.DownloadStringCompleted(this, new DownloadStringCompletedEventArgs("", ex, false, new Object()));
                 }
             });
             _tempThread.Start();

@@ -39,7 +39,7 @@ namespace tor2
                 Init2(this, new EventArgs());
             };
 
-            TrackerVewControl.NeedReloadTrackersEvent += () =>
+            TrackerViewControl.NeedReloadTrackersEvent += () =>
             {
                 CreateTracker();
                 Init2(this, new EventArgs());

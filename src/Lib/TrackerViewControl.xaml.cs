@@ -10,9 +10,9 @@ using System.Windows.Input;
 namespace tor2.Lib
 {
     /// <summary>
-    /// Логика взаимодействия для TrackerVewControl.xaml
+    /// Логика взаимодействия для TrackerViewControl.xaml
     /// </summary>
-    public partial class TrackerVewControl : UserControl
+    public partial class TrackerViewControl : UserControl
     {
         public TrackerViewClass Tracker 
         { 
@@ -24,12 +24,12 @@ namespace tor2.Lib
         public static DependencyProperty TrackerProperty = DependencyProperty.Register(
             "Tracker", 
             typeof(TrackerViewClass), 
-            typeof(TrackerVewControl),
+            typeof(TrackerViewControl),
             new FrameworkPropertyMetadata(null, OnDateChanged));
 
         private static void OnDateChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            (d as TrackerVewControl).OnDateChanged(e);
+            (d as TrackerViewControl).OnDateChanged(e);
         }
 
         protected virtual void OnDateChanged(DependencyPropertyChangedEventArgs e)
@@ -46,7 +46,7 @@ namespace tor2.Lib
 
         }
         public static event NeedReloadTrackersDelegate NeedReloadTrackersEvent;
-        public TrackerVewControl()
+        public TrackerViewControl()
         {
             InitializeComponent();
         }

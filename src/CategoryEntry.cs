@@ -63,11 +63,11 @@ namespace tor2
                     else
                         filter.ShowUnset(torrentsParse.Name, this.Url);
 
-                    if (value == true && CatetoryShowEvent != null)
-                        CatetoryShowEvent(this);
+                    if (value == true && CategoryShowEvent != null)
+                        CategoryShowEvent(this);
               
-                    if (value == false && CatetoryHideEvent != null)
-                        CatetoryHideEvent(this);
+                    if (value == false && CategoryHideEvent != null)
+                        CategoryHideEvent(this);
 
                     _Show = value;
                     OnPropertyChanged(new PropertyChangedEventArgs("Show"));
@@ -88,7 +88,7 @@ namespace tor2
             this.useProxy = tracker.setLogon.useProxy;
             this.CreateUserCategoryEvent += new CreateUserCategoryDelegate(tracker.CreateUserCategory);
             this.DeleteCategoryEvent += new DeleteCategoryDelegate(tracker.DeleteCategory);
-            this.CatetoryLogonEvent += new CatetoryLogonDelegate(tracker.Logon);
+            this.CategoryLogonEvent += new CategoryLogonDelegate(tracker.Logon);
 
             this.Cookies = new CookieCollection();
             if (tracker.Cookies != null)
@@ -116,16 +116,16 @@ namespace tor2
                 DeleteCategoryEvent(this);
         }
 
-        public static event CatetoryHideDelegate CatetoryHideEvent;
-        public static event CatetoryShowDelegate CatetoryShowEvent;
+        public static event CategoryHideDelegate CategoryHideEvent;
+        public static event CategoryShowDelegate CategoryShowEvent;
 
         public static TorrentsFilterClass filter = new TorrentsFilterClass();
 
-        private CatetoryLogonDelegate CatetoryLogonEvent;
+        private CategoryLogonDelegate CategoryLogonEvent;
         public void LogonToTracker()
         {
-            if (CatetoryLogonEvent != null)
-                CatetoryLogonEvent();
+            if (CategoryLogonEvent != null)
+                CategoryLogonEvent();
         }
 
         public CookieCollection Cookies;

@@ -5,11 +5,11 @@ namespace tor2
 {
     public delegate void AsyncCompletedEventHandler(object sender, AsyncCompletedEventArgs e);
 
-    public delegate void CatetoryHideDelegate(CategoryEntry c);
+    public delegate void CategoryHideDelegate(CategoryEntry c);
 
-    public delegate void CatetoryLogonDelegate();
+    public delegate void CategoryLogonDelegate();
 
-    public delegate void CatetoryShowDelegate(CategoryEntry c);
+    public delegate void CategoryShowDelegate(CategoryEntry c);
 
     public delegate void CreateUserCategoryDelegate(CategoryEntry _c, string search);
 

@@ -95,7 +95,7 @@ namespace tor2
             }
         }
 
-        public event CatetoryShowDelegate CatetoryShowEvent;
+        public event CategoryShowDelegate CategoryShowEvent;
         public static Dispatcher mainDispatcher;
 
 
@@ -248,7 +248,7 @@ namespace tor2
                     param2_value = { Text = setLogon.P2_value },
                     param3_value = { Text = setLogon.P3_value },
 
-                    capcha_vlaue = { Visibility = capchaLink != "" ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden }
+                    capcha_value = { Visibility = capchaLink != "" ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden }
                 };
 
                 if (capchaLink != "")
@@ -271,7 +271,7 @@ namespace tor2
                     setLogon.P1_value = parametrs.param1_value.Text;
                     setLogon.P2_value = parametrs.param2_value.Text;
                     setLogon.P3_value = parametrs.param3_value.Text;
-                    setLogon.capcha_value = parametrs.capcha_vlaue.Text;
+                    setLogon.capcha_value = parametrs.capcha_value.Text;
 
                     if (TrackerSettingsEntry.table == null)
                     {
@@ -532,8 +532,8 @@ namespace tor2
                 categories.AddRange(_categories);
             }
 
-            if (CatetoryShowEvent != null)
-                mainDispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => CatetoryShowEvent(null)));
+            if (CategoryShowEvent != null)
+                mainDispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => CategoryShowEvent(null)));
         }
 
         private string QuotedPrintable(string s)
@@ -581,8 +581,8 @@ namespace tor2
                         categories.Add(_c);
                 _c.Show = true;
 
-                if (CatetoryShowEvent != null)
-                    CatetoryShowEvent(_c);
+                if (CategoryShowEvent != null)
+                    CategoryShowEvent(_c);
             }
             else
                 categories.First(t => t.Url == url).Show = true;
@@ -623,8 +623,8 @@ namespace tor2
                     categories.Add(_c);//не проверяя на дубликаты
                 _c.Show = true;
 
-                if (CatetoryShowEvent != null)
-                    CatetoryShowEvent(_c);
+                if (CategoryShowEvent != null)
+                    CategoryShowEvent(_c);
             }
         }
 

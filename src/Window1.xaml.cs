@@ -22,7 +22,7 @@ namespace tor2
 		{
 			InitializeComponent();
 			
-		    FirtsRunInit();
+		    FirstRunInit();
 		}
 
         public static DateTime refreshTime { get; private set; }
@@ -30,7 +30,7 @@ namespace tor2
         Timer mainRefreshTimer;
         bool IsBusy;
 
-        void FirtsRunInit()
+        void FirstRunInit()
         {
             CategoryViewControl.NeedRefreshEvent += () => Refresh();
             CategoryViewControl.NeedReloadCategoriesEvent += () =>
@@ -149,7 +149,7 @@ namespace tor2
             foreach (var _t in trackers)
             {
                 TrackerViewClass t = _t;
-                t.CatetoryShowEvent += c =>
+                t.CategoryShowEvent += c =>
                     {
                         int i = ui_selectCategories.Items.IndexOf(t);
                         ui_selectCategories.Items.RemoveAt(i);
@@ -169,7 +169,7 @@ namespace tor2
                     ui_showCategories.Items.Add(category);
                 }
 
-            CategoryEntry.CatetoryHideEvent += c =>
+            CategoryEntry.CategoryHideEvent += c =>
             {
                 if (!cat.Contains(c))
                     return;
@@ -177,7 +177,7 @@ namespace tor2
                 TrackerViewClass.mainDispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle,
                     new Action(() => ui_showCategories.Items.Remove(c)));
             };
-            CategoryEntry.CatetoryShowEvent += c =>
+            CategoryEntry.CategoryShowEvent += c =>
             {
                 if (cat.Contains(c))
                     return;

@@ -24,15 +24,15 @@ namespace tor2.Tests
         {
             TrackerViewClass tracker = new TrackerViewClass("rutor") { SearchTemplate = "http://rutor.test/search/::match" };
             List<CategoryEntry> shown = new List<CategoryEntry>();
-            CatetoryShowDelegate onShow = c => shown.Add(c);
-            CategoryEntry.CatetoryShowEvent += onShow;
+            CategoryShowDelegate onShow = c => shown.Add(c);
+            CategoryEntry.CategoryShowEvent += onShow;
             try
             {
                 tracker.CreateUserCategory("dune");
             }
             finally
             {
-                CategoryEntry.CatetoryShowEvent -= onShow;
+                CategoryEntry.CategoryShowEvent -= onShow;
             }
 
             CategoryEntry category = tracker.categories.Single();

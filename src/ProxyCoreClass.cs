@@ -108,10 +108,10 @@ namespace tor2
         {
             System.Windows.Forms.WebBrowser _w = null;
 
-            DispatcherTimer waitTimer1 = new DispatcherTimer();
-            waitTimer1.Tick += delegate
+            DispatcherTimer waitTimer = new DispatcherTimer();
+            waitTimer.Tick += delegate
             {
-                waitTimer1.Stop();
+                waitTimer.Stop();
 
                 if (_w == null) return;
                 string baseHTML = "";
@@ -123,8 +123,8 @@ namespace tor2
                 }
                 catch (Exception) { }
 
-                if (baseHTML == "") { waitTimer1.Start(); return; }
-                waitTimer1 = null;
+                if (baseHTML == "") { waitTimer.Start(); return; }
+                waitTimer = null;
 
                 string proxyPattern = @" (?<url>[0-9]{1,3}.[0-9]{1,3}.[0-9]{1,3}.[0-9]{1,3}:[0-9]{2,5})(HTTP|HTTPS)(ANM|HIA)(?<place>[^0-9,^)]+)";
                 foreach (Match m in Regex.Matches(baseHTML, proxyPattern.Replace("\r", "").Replace("\n", ""), RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled))
@@ -136,17 +136,17 @@ namespace tor2
                     }
                 }
             };
-            waitTimer1.Interval = new TimeSpan(0, 0, 1);//период проверки окончания страницы
+            waitTimer.Interval = new TimeSpan(0, 0, 1);//период проверки окончания страницы
 
             _w = new System.Windows.Forms.WebBrowser();
             _w.Navigated += delegate
             {
-                waitTimer1.Start();
+                waitTimer.Start();
             };
             _w.Navigate("http://spys.ru/en/anonymous-proxy-list/");
 
             Refresh_hidemyass();
-            while (waitTimer1 != null)//ждем, чтобы при завершении работы функции не вырубить браузер
+            while (waitTimer != null)//ждем, чтобы при завершении работы функции не вырубить браузер
             {
                 Application.DoEvents();//браузер и таймер работают через очередь сообщений этого потока
                 Thread.Sleep(100);
@@ -278,7 +278,7 @@ namespace tor2
             }
         }
 
-        private static ProxyItem Alive0(ProxyItem proxy)
+        private static ProxyItem CheckAlive(ProxyItem proxy)
         {
             _alive = null;
             ServerQueue.Clear();            

@@ -36,13 +36,13 @@ namespace tor2
             CategoryViewControl.NeedReloadCategoriesEvent += () =>
             {
                 CreateTracker();
-                Init2(this, new EventArgs());
+                RestartTrackers(this, new EventArgs());
             };
 
             TrackerViewControl.NeedReloadTrackersEvent += () =>
             {
                 CreateTracker();
-                Init2(this, new EventArgs());
+                RestartTrackers(this, new EventArgs());
             };
 
             // Удаление временных файлов
@@ -87,11 +87,11 @@ namespace tor2
             }
             
             // Перезапускаем логон
-            Init2(this, new EventArgs());
+            RestartTrackers(this, new EventArgs());
         }
 
         // Перезапуск трекеров и логон
-        private void Init2(object sender, EventArgs e)
+        private void RestartTrackers(object sender, EventArgs e)
         {
             foreach (TrackerViewClass tracker in trackers)
             {
@@ -105,7 +105,7 @@ namespace tor2
             if (mainRefreshTimer == null && trackers.Count > 0)
             {
                 // Настраиваем таймер обновления главной таблицы
-                mainRefreshTimer = new Timer(param0 =>
+                mainRefreshTimer = new Timer(state =>
                 {
                     // Если была ошибка (а значит, были вызваны какие то окна), то пропускаем цикл
                     if (IsBusy) return;
@@ -205,7 +205,7 @@ namespace tor2
                 if (trackers.Any(t => t.setLogon.useProxy))
                     ProxyCoreClass.Refresh();
             }
-            Init2(this, new EventArgs());
+            RestartTrackers(this, new EventArgs());
         }
 
         // Сохранение координат окна
@@ -330,11 +330,11 @@ namespace tor2
                 });
 
                 MenuItem temp = new MenuItem { Header = g, IsCheckable = true, IsChecked = s == ProxyCoreClass.CurrentServer };
-                temp.Checked += (sender0, e0) =>
+                temp.Checked += (itemSender, itemArgs) =>
                 {
                     contextOpened = false;
-                    if (sender0 is MenuItem)
-                        ProxyCoreClass.CurrentServer = ProxyCoreClass.ServerList[_proxyMenu.Items.IndexOf(sender0 as MenuItem)];
+                    if (itemSender is MenuItem)
+                        ProxyCoreClass.CurrentServer = ProxyCoreClass.ServerList[_proxyMenu.Items.IndexOf(itemSender as MenuItem)];
                 };
                 _proxyMenu.Items.Add(temp);
             }
@@ -350,7 +350,7 @@ namespace tor2
                             Padding = new Thickness(0)
                         }
                 };
-                temp.Click += (param0, param1) => ProxyCoreClass.Refresh();
+                temp.Click += (itemSender, itemArgs) => ProxyCoreClass.Refresh();
                 _proxyMenu.Items.Add(temp);
             }
 

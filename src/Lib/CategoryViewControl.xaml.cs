@@ -22,7 +22,7 @@ namespace tor2.Lib
         public static DependencyProperty CategoryProperty = DependencyProperty.Register(
                                    "Category", typeof(CategoryEntry),
                                     typeof(CategoryViewControl),
-                                     new FrameworkPropertyMetadata(null, OnDateChanged));
+                                     new FrameworkPropertyMetadata(null, OnCategoryChanged));
 
         public CategoryEntry Category
         {
@@ -31,12 +31,12 @@ namespace tor2.Lib
         }
 
 
-        private static void OnDateChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void OnCategoryChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            (d as CategoryViewControl).OnDateChanged(e);
+            (d as CategoryViewControl).OnCategoryChanged(e);
         }
 
-        protected virtual void OnDateChanged(DependencyPropertyChangedEventArgs e)
+        protected virtual void OnCategoryChanged(DependencyPropertyChangedEventArgs e)
         {
             if (e.OldValue is CategoryEntry)
                 (e.OldValue as CategoryEntry).PropertyChanged -= _handler;

@@ -25,14 +25,14 @@ namespace tor2.Lib
             "Tracker", 
             typeof(TrackerViewClass), 
             typeof(TrackerViewControl),
-            new FrameworkPropertyMetadata(null, OnDateChanged));
+            new FrameworkPropertyMetadata(null, OnTrackerChanged));
 
-        private static void OnDateChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void OnTrackerChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            (d as TrackerViewControl).OnDateChanged(e);
+            (d as TrackerViewControl).OnTrackerChanged(e);
         }
 
-        protected virtual void OnDateChanged(DependencyPropertyChangedEventArgs e)
+        protected virtual void OnTrackerChanged(DependencyPropertyChangedEventArgs e)
         {
             this.Draw();
         }

@@ -27,7 +27,7 @@ namespace tor2
             priorityQueue = new Queue<QueueEntry>();
             clients = new List<WebClient_fixed>();
 
-            refreshTimer = new Timer(this.RefreshTick, null, 0, (int)100);
+            refreshTimer = new Timer(this.RefreshTick, null, 0, 100);
         }
 
         public void Dispose()

@@ -102,7 +102,7 @@ namespace tor2
                 this._data = _data;
                 _e = item as TrackerSettingsEntry;
                 if (_e != null)
-                    _r = (item as TrackerSettingsEntry).Row;
+                    _r = _e.Row;
                 if (_r != null && TrackerSettingsEntry.table.Rows.IndexOf(_r) >= 0)
                     rowIndex = _data.IndexOf(_e);
             }

@@ -17,7 +17,7 @@ namespace tor2
                         return 12;
                     else
                     {
-                        Double k = (Double)users / (Double)ParentCategory.RatingFilter;
+                        Double k = (Double)users / ParentCategory.RatingFilter;
                         _FontSize = 12 + (users > ParentCategory.RatingFilter ? 4 * Math.Log(k) : 0);
                     }
 

@@ -37,7 +37,7 @@ namespace tor2
             TorrentEntry rt = null;
             if (list.Count <= 200) rt = list.OrderBy(_t => _t.seeds + _t.leeches).ElementAt(list.Count / 2);
             else rt = list.OrderBy(_t => _t.seeds + _t.leeches).ElementAt((list.Count * (list.Count - 100)) / list.Count);
-            RatingFilter = (int)((double)rt.users * sens);
+            RatingFilter = (int)(rt.users * sens);
             sens *= sens;
             // Определение принадлежности пользовательских фильтров.
             for (int i = 0; i < t.Count; i++)

@@ -17,7 +17,7 @@ namespace tor2
                 m_container.Add(cookies);
 
             if (useProxy && ProxyCoreClass.Proxy != null)
-                Proxy = (IWebProxy)ProxyCoreClass.Proxy;
+                Proxy = ProxyCoreClass.Proxy;
         }
 
         public CookieCollection Cookies
@@ -44,7 +44,7 @@ namespace tor2
                     wr.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
 
                     if (useProxy && ProxyCoreClass.Proxy != null)
-                        wr.Proxy = (IWebProxy)ProxyCoreClass.Proxy;
+                        wr.Proxy = ProxyCoreClass.Proxy;
                 }
             }
             catch (Exception)
@@ -62,8 +62,7 @@ namespace tor2
 
         protected override WebResponse GetWebResponse(WebRequest request)
         {
-            WebResponse webResponse = null;
-            webResponse = base.GetWebResponse(request);
+            WebResponse webResponse = base.GetWebResponse(request);
             this.ReadCookies(webResponse);
             return webResponse;
         }

@@ -41,7 +41,7 @@ namespace tor2
 
         public void Navigate(string link,bool proxy, System.Net.CookieCollection _cookies, string caption)
         {
-            loadTask _t1 = new loadTask(_sites,tabControl1, link,proxy,_cookies,caption);
+            new loadTask(_sites,tabControl1, link,proxy,_cookies,caption);
         }
 
         private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
@@ -264,9 +264,7 @@ namespace tor2
                     return;
                 }
 
-                string result;
-
-                result = System.Text.Encoding.UTF8.GetString(e.Result);
+                string result = System.Text.Encoding.UTF8.GetString(e.Result);
                 if (result.Contains("windows-1251"))
                 {
                     result = System.Text.Encoding.GetEncoding(1251).GetString(e.Result);
